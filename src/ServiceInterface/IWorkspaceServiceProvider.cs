@@ -1,0 +1,7 @@
+namespace Agilent.B1500.Workspace.ServiceInterface {
+	public interface IWorkspaceServiceProvider {
+		IWorkspaceManagement WorkspaceManagement {
+			get;
+		}
+	}
+}
