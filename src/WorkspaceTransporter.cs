@@ -59,6 +59,8 @@ namespace Agilent.B1500.Workspace
 			}
 			finally{
 				aborting = false;
+				// The import writes or deletes the new profile behind the catalog's back.
+				WorkspaceManager.Instance.RefreshWorkspaceCatalog();
 			}
 		}
 		
