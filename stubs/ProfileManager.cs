@@ -25,9 +25,13 @@ namespace Agilent.B1500.Library {
 			}
 		}
 
+		static private string typeFolder(PrivateProfileType type) {
+			return Path.Combine(Root, type.ToString());
+		}
+
 		static public Guid CreatePrivateProfile(PrivateProfileType type) {
 			Guid id = Guid.NewGuid();
-			string path = Path.Combine(Path.Combine(Root, type.ToString()), id.ToString());
+			string path = Path.Combine(typeFolder(type), id.ToString());
 			Directory.CreateDirectory(path);
 			File.WriteAllText(Path.Combine(path, Profile.DatabaseFileName), "");
 			lock( loaded ) {
@@ -53,7 +57,7 @@ namespace Agilent.B1500.Library {
 		static public Guid[] GetPrivateProfileIds() {
 			List<Guid> ids = new List<Guid>();
 			foreach( PrivateProfileType type in Enum.GetValues(typeof(PrivateProfileType)) ) {
-				string folder = Path.Combine(Root, type.ToString());
+				string folder = typeFolder(type);
 				if( Directory.Exists(folder) ) {
 					foreach( string path in Directory.GetDirectories(folder) ) {
 						ids.Add(new Guid(Path.GetFileName(path)));
@@ -101,7 +105,7 @@ namespace Agilent.B1500.Library {
 
 		static public string GetPrivateProfilePath(Guid id) {
 			foreach( PrivateProfileType type in Enum.GetValues(typeof(PrivateProfileType)) ) {
-				string path = Path.Combine(Path.Combine(Root, type.ToString()), id.ToString());
+				string path = Path.Combine(typeFolder(type), id.ToString());
 				if( Directory.Exists(path) ) {
 					return path;
 				}
