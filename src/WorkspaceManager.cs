@@ -250,14 +250,15 @@ namespace Agilent.B1500.Workspace {
 					module.CreateWorkspace(type);
 					try {
 						module.Save();
-						// currentWorkspace is set before the catalog add. If the add throws, the
-						// module is removed and disposed, but currentWorkspace still refers to it.
+						// currentWorkspace is set before the catalog add. If the add or a later
+						// step throws, it is cleared before the module is removed and disposed.
 						currentWorkspace = module;
 						targetInfo = module.Information;
 						workspaceCatalog.AddCatalogEntry(module);
 						invokeWorkspaceStateEvent(new WorkspaceStateEventArgs(WorkspaceState.Opened, targetInfo.Copy()));
 					}
 					catch {
+						currentWorkspace = null;
 						module.Remove();
 						throw;
 					}
