@@ -122,8 +122,8 @@ namespace Agilent.B1500.Workspace
                 signedInfo.Description = information.Description;
                 signedInfo.Password = information.Password;
                 signedInfo.AccessControl = information.AccessControl;
-                foreach(WindowsAccount account1 in information.Members)
-                    signedInfo.AddMember(account1);
+                foreach(WindowsAccount member in information.Members)
+                    signedInfo.AddMember(member);
             }
             // Passes the authorization check because checkInformation is still false at this
             // point.

@@ -87,20 +87,20 @@ namespace Agilent.B1500.Workspace
 		void ImportWorkspace(string path, string name){
 			// A fresh workspace gets a new ModuleId, and the archive content is then unpacked into
 			// its profile folder.
-			WorkspaceInfo info0 = WorkspaceManager.Instance.CreateWorkspace();
+			WorkspaceInfo workspaceInfo = WorkspaceManager.Instance.CreateWorkspace();
 			try{
-				info0.Name = name;
+				workspaceInfo.Name = name;
 				WorkspaceManager.Instance.CloseCurrentWorkspace();
-				WorkspaceManager.Instance.ChangeWorkspaceInfo(info0);
-				string directory0 = ProfileManager.GetPrivateProfilePath(info0.ModuleId);
-				using(AutoDirectory directory1 = new AutoDirectory(Path.Combine(directory0, evasion), () => { return aborting; })){
+				WorkspaceManager.Instance.ChangeWorkspaceInfo(workspaceInfo);
+				string profileDirectory = ProfileManager.GetPrivateProfilePath(workspaceInfo.ModuleId);
+				using(AutoDirectory evasionDirectory = new AutoDirectory(Path.Combine(profileDirectory, evasion), () => { return aborting; })){
 					// Parks the new workspace's information file so the extraction cannot
 					// overwrite it; it is restored below to keep the new ModuleId and creator.
-					MoveFile(Path.Combine(directory0, Profile.InformationFileName), Path.Combine(directory1.Path, Profile.InformationFileName));
-					using(AutoDirectory directory2 = new AutoDirectory(Path.Combine(directory0, consolidation), () => { return aborting; })){
+					MoveFile(Path.Combine(profileDirectory, Profile.InformationFileName), Path.Combine(evasionDirectory.Path, Profile.InformationFileName));
+					using(AutoDirectory consolidationDirectory = new AutoDirectory(Path.Combine(profileDirectory, consolidation), () => { return aborting; })){
 						try{
 							using(new PivotDirectory())
-								new TarProcessor(path, directory0, args => { args.Abort = aborting; }).ExtractTarGZipArchive();
+								new TarProcessor(path, profileDirectory, args => { args.Abort = aborting; }).ExtractTarGZipArchive();
 							if(aborting) throw new WorkspaceTransportationAbortedException();
 						}
 						catch(TarProcessException exception){
@@ -108,49 +108,49 @@ namespace Agilent.B1500.Workspace
 						}
 						// Version and log files exist only for transport and must not land in the
 						// profile.
-						File.Delete(Path.Combine(directory2.Path, version));
-						File.Delete(Path.Combine(directory2.Path, ".consolidation.log"));
+						File.Delete(Path.Combine(consolidationDirectory.Path, version));
+						File.Delete(Path.Combine(consolidationDirectory.Path, ".consolidation.log"));
 						// Directories are created first because File.Move cannot create missing
 						// target folders.
-						PrepareDirectories(directory2.Path, directory0);
-						MoveFiles(directory2.Path, directory0);
+						PrepareDirectories(consolidationDirectory.Path, profileDirectory);
+						MoveFiles(consolidationDirectory.Path, profileDirectory);
 					}
 					// Reads password, access control and description from the imported
 					// information, then reapplies them over the restored local information file.
-					WorkspaceModule workspace = ReadWorkspaceModule(directory0);
-					WorkspaceInfo info1 = workspace.Information;
-					string password = info1.Password;
-					bool accessControl = info1.AccessControl;
-					string description = info1.Description;
-					MoveFile(Path.Combine(directory1.Path, Profile.InformationFileName), Path.Combine(directory0, Profile.InformationFileName));
-					workspace = ReadWorkspaceModule(directory0);
-					info1 = workspace.Information;
-					info1.Password = password;
-					info1.AccessControl = accessControl;
-					info1.Description = description;
-					workspace.Information = info1;
+					WorkspaceModule workspace = ReadWorkspaceModule(profileDirectory);
+					WorkspaceInfo storedInfo = workspace.Information;
+					string password = storedInfo.Password;
+					bool accessControl = storedInfo.AccessControl;
+					string description = storedInfo.Description;
+					MoveFile(Path.Combine(evasionDirectory.Path, Profile.InformationFileName), Path.Combine(profileDirectory, Profile.InformationFileName));
+					workspace = ReadWorkspaceModule(profileDirectory);
+					storedInfo = workspace.Information;
+					storedInfo.Password = password;
+					storedInfo.AccessControl = accessControl;
+					storedInfo.Description = description;
+					workspace.Information = storedInfo;
 					workspace.Save();
 				}
 			}
 			catch(Exception){
-				Directory.Delete(ProfileManager.GetPrivateProfilePath(info0.ModuleId), true);
+				Directory.Delete(ProfileManager.GetPrivateProfilePath(workspaceInfo.ModuleId), true);
 				throw;
 			}
 		}
 		
 		void ExportWorkspace(string path, Guid id){
-			string directory0 = ProfileManager.GetPrivateProfilePath(id);
+			string profileDirectory = ProfileManager.GetPrivateProfilePath(id);
 			// Consolidation folder inside the profile, so it is included when the tar.gz is made
-			// from directory0, and it is always deleted afterwards.
-			using(AutoDirectory directory1 = new AutoDirectory(Path.Combine(directory0, consolidation), () => { return aborting; })){
-				using(StreamWriter writer = File.CreateText(Path.Combine(directory1.Path, version)))
+			// from profileDirectory, and it is always deleted afterwards.
+			using(AutoDirectory consolidationDirectory = new AutoDirectory(Path.Combine(profileDirectory, consolidation), () => { return aborting; })){
+				using(StreamWriter writer = File.CreateText(Path.Combine(consolidationDirectory.Path, version)))
 					writer.WriteLine(ProfilesStor.GetWorkingProductVersion());
-				File.Copy(Path.Combine(directory0, Profile.DatabaseFileName), Path.Combine(directory1.Path, Profile.DatabaseFileName));
-				using(ProfileOperator from = new ProfileOperator(ProfileManager.GetCommonProfilePath()), to = new ProfileOperator(directory1.Path))
+				File.Copy(Path.Combine(profileDirectory, Profile.DatabaseFileName), Path.Combine(consolidationDirectory.Path, Profile.DatabaseFileName));
+				using(ProfileOperator from = new ProfileOperator(ProfileManager.GetCommonProfilePath()), to = new ProfileOperator(consolidationDirectory.Path))
 					ProfileConsolidator.Consolidate(from, to, () => { return !aborting; });
 				try{
 					using(new PivotDirectory())
-						new TarProcessor(path, directory0, args => { args.Abort = aborting; }).CreateTarGZipArchive();
+						new TarProcessor(path, profileDirectory, args => { args.Abort = aborting; }).CreateTarGZipArchive();
 					if(aborting) throw new WorkspaceTransportationAbortedException();
 				}
 				catch(TarProcessException exception){
