@@ -456,8 +456,7 @@ namespace Agilent.B1500.Workspace {
 			/// index.
 			/// </summary>
 			public virtual int Add(WorkspaceInfo info) {
-				int index = -1;
-				index = IndexOf(info);
+				int index = IndexOf(info);
 				if( index < 0 ) {
 					index = List.Add(info);
 				}

@@ -242,12 +242,11 @@ namespace Agilent.B1500.Workspace
         }
 
         private byte[] createModuleImage(){
-            WorkspaceModule self = this;	// This is resolution of a compiler warning.
             byte[] image = null;
             using(MemoryStream mstream = new MemoryStream()){
                 using(StreamWriter writer = new StreamWriter(mstream)){
-                    XmlSerializer serializer = new XmlSerializer(self.GetType());
-                    serializer.Serialize(writer, self);
+                    XmlSerializer serializer = new XmlSerializer(GetType());
+                    serializer.Serialize(writer, this);
                     writer.Flush();
                     // Trims the capacity to the written length so GetBuffer returns exactly the
                     // serialized bytes and no trailing zero padding.
